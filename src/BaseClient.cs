@@ -88,9 +88,9 @@ namespace RALVAVEX.Root.Http.Base
             string baseUrl = RALVAVEXSdkExtensions.GetApolloConfigFromNS("ApiHost", $"{apiModule.ToString()}ApiHostUrl", string.Empty);
             if (baseUrl.EndsWith("/api/"))
             {
-                // IndexOf finds the first "/api/", so a host containing it earlier is cut at that
-                // earlier point.
-                int position = baseUrl.IndexOf("/api/");
+                // LastIndexOf finds the trailing "/api/", so a host containing it earlier keeps
+                // that earlier part.
+                int position = baseUrl.LastIndexOf("/api/");
                 baseUrl = baseUrl.Substring(0, position + 4);
             }
 
