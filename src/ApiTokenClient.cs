@@ -43,6 +43,7 @@ namespace RALVAVEX.Root.Http.Base
                         // The call blocks on the async result, so this method holds the calling
                         // thread for the whole token round trip.
                         var response = httpClient.PostAsync(url + "/connect/token", content).GetAwaiter().GetResult();
+                        response.EnsureSuccessStatusCode();
                         var jsonStr = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         var resMode = JsonConvert.DeserializeObject<ApiClientResponse>(jsonStr);
                         // The value already carries its scheme, for example "Bearer abc", so it
@@ -52,8 +53,8 @@ namespace RALVAVEX.Root.Http.Base
                 }
                 catch (Exception ex)
                 {
-                    // Any failure, including a null deserialized response, is wrapped in this
-                    // message with the original as the inner exception, and nothing is cached.
+                    // Any failure, including a non-success status or a null deserialized response, is
+                    // wrapped in this message with the original as the inner exception, and nothing is cached.
                     throw new Exception("获取sso api token 异常", ex);
                 }
             });

@@ -20,10 +20,9 @@ namespace RALVAVEX.Root.Http.Base
         /// <summary>
         /// 供请求使用
         /// </summary>
-        private static IHttpClient _httpClient;
+        private IHttpClient _httpClient;
         /// <summary>
-        /// Each instance has its own logger tagged with the assembly name, while the HTTP client
-        /// field is static and shared.
+        /// Each instance has its own logger tagged with the assembly name, and its own HTTP client.
         /// </summary>
         private ILogger _logger;
         /// <summary>
@@ -33,8 +32,7 @@ namespace RALVAVEX.Root.Http.Base
         public int DEFAULT_TIMEOUT = 60;
 
         /// <summary>
-        /// Each construction reassigns the static HTTP client, so the instance built last decides
-        /// which client all instances use.
+        /// Each construction chooses the HTTP client for its own assembly's name and version.
         /// </summary>
         public BaseClient(Assembly asm)
         {

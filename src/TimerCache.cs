@@ -8,7 +8,7 @@ namespace RALVAVEX.Root.Http.Base
     /// </summary>
     public class TimerCache<T>
     {
-        public DateTime GetTime = DateTime.UtcNow;
+        public DateTime GetTime = DateTime.MinValue;
 
         public T Data;
 

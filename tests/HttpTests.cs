@@ -33,9 +33,9 @@ namespace Tests
 
         public async Task DisposeAsync() => await _server.DisposeAsync();
 
-        private static void WriteSettings(string authUrl) => TestClient.WriteApollo(new
+        private static void WriteSettings(string authUrl, string clientId = "tests") => TestClient.WriteApollo(new
         {
-            SSOApiClient = new Dictionary<string, string> { { "SSOApi:AuthUrl", authUrl }, { "SSOApi:Client_Id", "tests" } },
+            SSOApiClient = new Dictionary<string, string> { { "SSOApi:AuthUrl", authUrl }, { "SSOApi:Client_Id", clientId } },
             ApiHost = new Dictionary<string, string> { { "OrderApiHostUrl", authUrl + "/api/" } }
         });
 
@@ -48,6 +48,11 @@ namespace Tests
         {
             WriteSettings("http://127.0.0.1:1");
             var failure = Assert.Throws<Exception>(() => ApiTokenClient.GetToken());
+            Assert.Equal("获取sso api token 异常", failure.Message);
+            Assert.IsType<HttpRequestException>(failure.InnerException);
+
+            WriteSettings(_host, "");
+            failure = Assert.Throws<Exception>(() => ApiTokenClient.GetToken());
             Assert.Equal("获取sso api token 异常", failure.Message);
             Assert.IsType<HttpRequestException>(failure.InnerException);
 

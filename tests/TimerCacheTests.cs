@@ -22,6 +22,12 @@ namespace Tests
         }
 
         [Fact]
+        public void FirstGetOfAValueTypeCallsTheFactory()
+        {
+            Assert.Equal(5, new TimerCache<int>().Get(60, () => 5));
+        }
+
+        [Fact]
         public void ThrowingFactoryLeavesTheOldValueAndTime()
         {
             var cache = new TimerCache<string>();
