@@ -14,13 +14,13 @@ namespace RALVAVEX.Root.Http.Base
     /// </summary>
     public class ApiTokenClient
     {
-        private static TimerCache<string> _tokenDict = new TimerCache<string>();
+        private static TimerCache<string> _tokenCache = new TimerCache<string>();
 
         public static string GetToken()
         {
             // The token is reused for 3200 seconds after it was fetched; a new one is requested
             // only after that age, or while the cached value is still null.
-            return _tokenDict.Get(3200, () =>
+            return _tokenCache.Get(3200, () =>
             {
                 // Every setting falls back to an empty string when the key is absent, so a missing
                 // setting produces a malformed request rather than an exception here.
@@ -45,10 +45,10 @@ namespace RALVAVEX.Root.Http.Base
                         var response = httpClient.PostAsync(url + "/connect/token", content).GetAwaiter().GetResult();
                         response.EnsureSuccessStatusCode();
                         var jsonStr = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                        var resMode = JsonConvert.DeserializeObject<ApiClientResponse>(jsonStr);
+                        var tokenResponse = JsonConvert.DeserializeObject<ApiClientResponse>(jsonStr);
                         // The value already carries its scheme, for example "Bearer abc", so it
                         // can go straight into an Authorization header.
-                        return $"{resMode.Token_type} {resMode.Access_token}";
+                        return $"{tokenResponse.Token_type} {tokenResponse.Access_token}";
                     }
                 }
                 catch (Exception ex)
