@@ -60,8 +60,7 @@ namespace RALVAVEX.Root.Http.Base
                         this.DEFAULT_TIMEOUT = to;
                     }
                 }
-                _logger = Log.Logger;
-                _logger = _logger.ForContext<BaseClient>().ForContext("AssemblyName", asm.FullName);
+                _logger = Log.Logger.ForContext<BaseClient>().ForContext("AssemblyName", asm.FullName);
             }
             catch (Exception ex)
             {
@@ -119,8 +118,7 @@ namespace RALVAVEX.Root.Http.Base
 
             // A new accessor still sees the current request, because the context it reads is held
             // in async-local state.
-            var httpContextAccessor = new Microsoft.AspNetCore.Http.HttpContextAccessor();
-            var httpContext = httpContextAccessor.HttpContext;
+            var httpContext = new Microsoft.AspNetCore.Http.HttpContextAccessor().HttpContext;
             // The incoming request's Authorization header is forwarded only when neither casing of
             // the key has been set by the caller, and only while an HTTP request is being handled.
             if (!header.Headers.ContainsKey("Authorization") &&
@@ -130,9 +128,8 @@ namespace RALVAVEX.Root.Http.Base
                httpContext.Request.Headers != null &&
                httpContext.Request.Headers.ContainsKey("Authorization"))
             {
-                var authValue = httpContext.Request.Headers["Authorization"];
                 // A header holding several values is converted to a single comma-joined string.
-                header.Headers.Add("Authorization", (string)authValue);
+                header.Headers.Add("Authorization", httpContext.Request.Headers["Authorization"]);
             }
         }
 
